@@ -93,7 +93,6 @@ public sealed class WelcomeForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Select your Assetto Corsa EVO \"results\" folder",
-            UseDescriptionForTitle = true
         };
 
         if (dialog.ShowDialog(this) == DialogResult.OK)
