@@ -21,6 +21,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     private AppConfig _config = new();
     private readonly FileLogger _log;
 
+    private AceResultsApiClient _api = null!;
     private QueueProcessor? _processor;
     private ResultsWatcherService? _watcher;
     private System.Windows.Forms.Timer? _processTimer;
@@ -52,7 +53,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _config = _configStore.Load();
         // ApiBaseUrl must be an absolute URI or this throws inside the unobserved task.
         var httpClient = new System.Net.Http.HttpClient { BaseAddress = new Uri(_config.ApiBaseUrl) };
-        var api = new AceResultsApiClient(httpClient);
+        var api = _api = new AceResultsApiClient(httpClient);
 
         // Phase 1a: silent self-enroll with no onboarding (first run with no valid token).
         if (!_config.IsEnrolled)
@@ -107,7 +108,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             try
             {
-                var exePath = Process.GetCurrentProcess().MainModule?.FileName;
+                // The entry executable itself: under Mono the process module is the runtime.
+                var exePath = Application.ExecutablePath;
                 if (!string.IsNullOrEmpty(exePath))
                 {
                     // Rewrites the Run entry on every launch, so a moved executable gets its new
@@ -201,6 +203,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         menu.Items.Add("Open Results Folder", null, (_, _) => OpenResultsFolder());
         menu.Items.Add("Open Log", null, (_, _) => OpenLogFile());
         menu.Items.Add("Change Folder…", null, async (_, _) => await ChangeFolderAsync());
+        menu.Items.Add("Enter Setup Code…", null, (_, _) => EnterSetupCode());
         menu.Items.Add(new ToolStripSeparator());
         _pauseMenuItem = new ToolStripMenuItem("Pause Uploading", null, (_, _) => TogglePause()) { CheckOnClick = false };
         menu.Items.Add(_pauseMenuItem);
@@ -323,6 +326,19 @@ public sealed class TrayApplicationContext : ApplicationContext
 
             // Uploads right away rather than waiting for the next timer tick.
             await ProcessTickAsync();
+        }
+    }
+
+    private void EnterSetupCode()
+    {
+        using var enroll = new EnrollForm(_api);
+        // Cancel changes nothing; the next upload tick reads the new credentials from the config.
+        if (enroll.ShowDialog() == DialogResult.OK)
+        {
+            _config.InstallToken = enroll.InstallToken;
+            _config.UserId = enroll.UserId;
+            _configStore.Save(_config);
+            _log.Info("Enrollment with setup code completed");
         }
     }
 
