@@ -5,6 +5,7 @@ using AceResultsUploader.Core.Files;
 namespace AceResultsUploader.Tests;
 
 /// <summary>These create real windows: they need a display (the tests run under xvfb-run).</summary>
+[Collection("Desktop")]
 public class FormTests
 {
     private static T Find<T>(Form form, string text) where T : Control

@@ -60,14 +60,15 @@ public class SettingsTests
     public void LogRotatesPastTheLimitAndDropsTheOldest()
     {
         var path = Path.Combine(_dir, "app.log");
-        var log = new FileLogger(path, maxSizeBytes: 10, maxRotatedFiles: 2);
+        var log = new FileLogger(path, maxSizeBytes: 10, maxRotatedFiles: 3);
 
-        foreach (var message in new[] { "first", "second", "third", "fourth" }) log.Info(message);
+        foreach (var message in new[] { "first", "second", "third", "fourth", "fifth" }) log.Info(message);
 
-        Assert.Contains("fourth", File.ReadAllText(path));
-        Assert.Contains("third", File.ReadAllText(path + ".1"));
-        Assert.Contains("second", File.ReadAllText(path + ".2"));
-        Assert.False(File.Exists(path + ".3"));
+        Assert.Contains("fifth", File.ReadAllText(path));
+        Assert.Contains("fourth", File.ReadAllText(path + ".1"));
+        Assert.Contains("third", File.ReadAllText(path + ".2"));
+        Assert.Contains("second", File.ReadAllText(path + ".3"));
+        Assert.False(File.Exists(path + ".4"));
         Assert.DoesNotContain(Directory.GetFiles(_dir), f => File.ReadAllText(f).Contains("first"));
     }
 }
