@@ -21,7 +21,7 @@ var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5080";
 builder.WebHost.UseUrls(urls);
 var app = builder.Build();
 
-object NewUser(string? deviceName)
+object NewUser()
 {
     var userId = "user-" + Guid.NewGuid().ToString("N")[..12];
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
@@ -34,7 +34,7 @@ object Refused(string error) => new { success = false, install_token = (string?)
 app.MapPost("/api/self-enroll", (EnrollBody body) =>
 {
     Console.WriteLine($"self-enroll: new user for device '{body.DeviceName}'");
-    return NewUser(body.DeviceName);
+    return NewUser();
 });
 
 app.MapPost("/api/enroll", (EnrollBody body) =>
@@ -45,7 +45,7 @@ app.MapPost("/api/enroll", (EnrollBody body) =>
     else if (DateTimeOffset.UtcNow > startedAt.AddHours(48)) error = "This setup code has expired.";
     else if (used || !codes.TryUpdate(code, true, false)) error = "This setup code has already been used.";
     Console.WriteLine($"enroll: code '{code}' {error ?? "accepted"}");
-    return error is null ? NewUser(body.DeviceName) : Refused(error);
+    return error is null ? NewUser() : Refused(error);
 });
 
 app.MapPost("/api/import", (HttpRequest request, ImportBody body) =>
