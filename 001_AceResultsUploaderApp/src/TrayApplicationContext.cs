@@ -44,14 +44,24 @@ public sealed class TrayApplicationContext : ApplicationContext
 
         InitializeTrayIcon();
         // Fire-and-forget so the constructor returns and the message loop starts; the dialogs
-        // shown during setup need that loop running.
-        _ = InitializeAsync();
+        // shown during setup need that loop running. A failure is logged and ends the app, like a
+        // failed self-enrollment.
+        InitializeAsync().ContinueWith(t =>
+        {
+            _log.Error("Setup failed: " + t.Exception!.GetBaseException().Message);
+            MessageBox.Show("Could not start ACE Results Uploader.\r\n\r\n" + t.Exception.GetBaseException().Message,
+                "ACE Results Uploader", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            ExitApplication();
+        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private async Task InitializeAsync()
     {
+        // Yields first, so setup runs inside the message loop even when nothing below awaits (an
+        // enrolled install); an exit from a dialog before Application.Run would leave it looping.
+        await Task.Yield();
         _config = _configStore.Load();
-        // ApiBaseUrl must be an absolute URI or this throws inside the unobserved task.
+        // ApiBaseUrl must be an absolute URI or this throws, and setup fails.
         var httpClient = new System.Net.Http.HttpClient { BaseAddress = new Uri(_config.ApiBaseUrl) };
         var api = _api = new AceResultsApiClient(httpClient);
 

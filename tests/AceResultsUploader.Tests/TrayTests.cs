@@ -53,7 +53,7 @@ public class TrayTests
         }
 
         Assert.True(icon.Visible);
-        Assert.Equal("● Running", items[0].Text);
+        Assert.True(Pump(() => items[0].Text == "● Running"));
         Item("Check Now").PerformClick();
         Assert.True(Pump(() => items[0].Text == "● Running — up to date"));
         Assert.Equal(new[] { "tok-1" }, tokens);
@@ -71,6 +71,39 @@ public class TrayTests
         Assert.False(icon.Visible);
         var log = File.ReadAllText(Path.Combine(appData, "ACEResultsUploader", "app.log"));
         Assert.Contains("Application started", log);
+        Assert.Contains("Application stopped", log);
+    }
+
+    [Theory]
+    [InlineData("http://127.0.0.1:9/", "Setup cancelled by user (folder step)")]
+    [InlineData("results.example/api", "Setup failed: ")]
+    public void SetupThatEndsTheAppEndsItsMessageLoop(string apiBaseUrl, string expected)
+    {
+        var appData = Temp.Dir();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
+        var logPath = Path.Combine(appData, "ACEResultsUploader", "app.log");
+        new ConfigStore(Path.Combine(appData, "ACEResultsUploader", "config.json")).Save(new AppConfig
+        {
+            ApiBaseUrl = apiBaseUrl, InstallToken = "tok-1", UserId = "user-1", ResultsFolder = Path.Combine(appData, "missing")
+        });
+        // Closes each dialog as the user would, and stops a loop that never ends.
+        var ticks = 0;
+        TrayApplicationContext? tray = null;
+        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+            if (++ticks == 100) tray?.ExitThread();
+        };
+        closer.Start();
+
+        tray = new TrayApplicationContext();
+        Assert.DoesNotContain(expected, File.ReadAllText(logPath));
+        Application.Run(tray);
+
+        Assert.True(ticks < 100, "the message loop kept running after setup ended the app");
+        var log = File.ReadAllText(logPath);
+        Assert.Contains(expected, log);
         Assert.Contains("Application stopped", log);
     }
 }

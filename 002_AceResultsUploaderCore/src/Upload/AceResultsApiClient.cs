@@ -111,9 +111,10 @@ public sealed class AceResultsApiClient
             }
             catch (JsonException)
             {
-                // Server gave us non-JSON back — treat as temporary failure
-                // and retry on the next cycle.
-                return ImportOutcome.Failed(ErrorKind.Temporary, $"Non-JSON response (HTTP {(int)response.StatusCode})");
+                // Server gave us non-JSON back — a 2xx is a temporary failure retried on the next
+                // cycle; an error status is classified like any other.
+                var nonJsonKind = response.IsSuccessStatusCode ? ErrorKind.Temporary : RetryClassifier.ClassifyHttpStatus(response.StatusCode);
+                return ImportOutcome.Failed(nonJsonKind, $"Non-JSON response (HTTP {(int)response.StatusCode})");
             }
 
             // The duplicate flag is checked before the status code, so a reply marked duplicate
