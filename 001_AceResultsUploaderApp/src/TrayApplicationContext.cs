@@ -48,8 +48,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         // failed self-enrollment.
         InitializeAsync().ContinueWith(t =>
         {
-            _log.Error("Setup failed: " + t.Exception!.GetBaseException().Message);
-            MessageBox.Show("Could not start ACE Results Uploader.\r\n\r\n" + t.Exception.GetBaseException().Message,
+            var error = t.Exception!.GetBaseException().Message;
+            _log.Error("Setup failed: " + error);
+            MessageBox.Show("Could not start ACE Results Uploader.\r\n\r\n" + error,
                 "ACE Results Uploader", MessageBoxButtons.OK, MessageBoxIcon.Error);
             ExitApplication();
         }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
