@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 url="http://127.0.0.1:${STUB_PORT:-5080}"
-exe=001_AceResultsUploaderApp/bin/Debug/net48/AceResultsUploader.App.exe
+exe=AceResultsUploader.App/bin/Debug/net48/AceResultsUploader.App.exe
 stub=stubs/ResultsApiStub/bin/Debug/net10.0/ResultsApiStub.dll
 [ -f "$exe" ] || dotnet build AceResultsUploader.slnx -v q
 [ -f "$stub" ] || dotnet build stubs/ResultsApiStub -v q
