@@ -66,7 +66,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var httpClient = new System.Net.Http.HttpClient { BaseAddress = new Uri(_config.ApiBaseUrl) };
         var api = _api = new AceResultsApiClient(httpClient);
 
-        // Phase 1a: silent self-enroll with no onboarding (first run with no valid token).
+        // Silent self-enroll with no onboarding (first run with no valid token).
         if (!_config.IsEnrolled)
         {
             UpdateStatus("Setting up…");
@@ -91,7 +91,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             _log.Info("Self-enrollment completed");
         }
 
-        // Phase 1b: onboarding only for the results folder (shown once, reused on next launches).
+        // Onboarding only for the results folder (shown once, reused on next launches).
         if (string.IsNullOrWhiteSpace(_config.ResultsFolder) || !Directory.Exists(_config.ResultsFolder))
         {
             using var welcome = new WelcomeForm(new ResultsFolderLocator());
