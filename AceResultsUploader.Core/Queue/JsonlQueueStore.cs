@@ -33,7 +33,7 @@ namespace AceResultsUploader.Core.Queue
         /// <summary>
         /// Counts appends since the last compaction; Load does not reset it.
         /// </summary>
-        private int _writesSinceLoad;
+        private int _writesSinceCompaction;
 
         public JsonlQueueStore(string logPath)
         {
@@ -134,8 +134,8 @@ namespace AceResultsUploader.Core.Queue
                 fs.Flush(flushToDisk: true);
             }
 
-            _writesSinceLoad++;
-            if (_writesSinceLoad >= CompactionThreshold)
+            _writesSinceCompaction++;
+            if (_writesSinceCompaction >= CompactionThreshold)
             {
                 // Runs inside the caller's lock, so no append can land between the rewrite and the
                 // rename.
@@ -172,7 +172,7 @@ namespace AceResultsUploader.Core.Queue
             }
             // Until this move the old log is intact, so a crash during compaction loses nothing.
             File.Move(tempPath, _logPath, overwrite: true);
-            _writesSinceLoad = 0;
+            _writesSinceCompaction = 0;
         }
     }
 }
