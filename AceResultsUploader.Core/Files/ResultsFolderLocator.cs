@@ -10,7 +10,7 @@ namespace AceResultsUploader.Core.Files
         /// <summary>
         /// Defaults to the real user profile; tests pass a fake root with the two delegates.
         /// </summary>
-        private readonly string _userProfileOverride;
+        private readonly string _userProfile;
         private readonly Func<string, bool> _directoryExists;
         private readonly Func<string, IEnumerable<string>> _enumerateFiles;
 
@@ -18,7 +18,7 @@ namespace AceResultsUploader.Core.Files
                                      Func<string, bool>? directoryExists = null,
                                      Func<string, IEnumerable<string>>? enumerateFiles = null)
         {
-            _userProfileOverride = userProfileOverride
+            _userProfile = userProfileOverride
                 ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             _directoryExists = directoryExists ?? Directory.Exists;
             // Only *.json at the top level counts; subfolders are not searched.
@@ -31,13 +31,12 @@ namespace AceResultsUploader.Core.Files
         /// </summary>
         public IReadOnlyList<string> CandidatePaths()
         {
-            var userProfile = _userProfileOverride;
             // Order is priority: the current ACE path first, then the two older EVO locations.
             return new[]
             {
-                Path.Combine(userProfile, "Saved Games", "ACE", "results"),
-                Path.Combine(userProfile, "Saved Games", "Assetto Corsa EVO", "results"),
-                Path.Combine(userProfile, "Documents", "Assetto Corsa EVO", "results"),
+                Path.Combine(_userProfile, "Saved Games", "ACE", "results"),
+                Path.Combine(_userProfile, "Saved Games", "Assetto Corsa EVO", "results"),
+                Path.Combine(_userProfile, "Documents", "Assetto Corsa EVO", "results"),
             };
         }
 
