@@ -318,8 +318,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private async Task ChangeFolderAsync()
     {
-        var locator = new ResultsFolderLocator();
-        using var welcome = new WelcomeForm(locator);
+        using var welcome = new WelcomeForm(new ResultsFolderLocator());
         if (welcome.ShowDialog() == DialogResult.OK && welcome.SelectedFolder is not null)
         {
             _config.ResultsFolder = welcome.SelectedFolder;
