@@ -28,7 +28,7 @@ namespace AceResultsUploader.Core.Files
 
         /// <summary>
         /// Returns the file's text content, or null if it isn't readable after the retry budget.
-        /// Skips the initial settle delay for items already known stable (30s catch-up scan).
+        /// Skips the initial settle delay for items already known stable (found by the safety scan).
         /// </summary>
         public async Task<string?> WaitAndReadAsync(string path, bool skipSettleDelay = false, CancellationToken ct = default)
         {

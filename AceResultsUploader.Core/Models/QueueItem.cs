@@ -34,7 +34,7 @@ namespace AceResultsUploader.Core.Models
         /// <summary>Local clock at first discovery — for "discovered N ago" UIs.</summary>
         public DateTimeOffset DiscoveredAt { get; init; } = DateTimeOffset.UtcNow;
 
-        /// <summary>True when the file's last-write time was old enough at discovery that no FSW damper is needed (e.g. the 30s catch-up scan).</summary>
+        /// <summary>True when the file's last-write time was old enough at discovery that no FSW damper is needed (e.g. the safety scan).</summary>
         public bool LikelyStableAtDiscovery { get; init; }
 
         public QueueItemStatus Status { get; set; } = QueueItemStatus.Pending;
